@@ -1,0 +1,23 @@
+using torneTec.Veos.Common.Libraries.WcfTypes;
+using torneTec.Veos.Common.Libraries.VeosTypes;
+
+namespace torneTec.Veos.Components.VpuManager.Messages
+{
+    /// <summary>
+    /// Error shown in a message box when preparing a unit for start fails.
+    /// </summary>
+    public class VpuPrepareToStartFailed : OffSimRawMessage
+    {
+        public VpuPrepareToStartFailed(object vpu)
+            : base(Severity.Error)
+        {
+            ModuleName = "VpuManager";
+            MainModuleNumber = 99;
+            SubModuleNumber = 800;
+            MessageCode = 12;
+            DialogFormat = DialogFormat.ShowInMessageBox;
+
+            this.AddParameter(vpu);
+        }
+    }
+}
