@@ -18,6 +18,8 @@ using torneTec.Veos.Libraries.SimulationCore.Memory;
 using torneTec.Veos.Libraries.SimulationCore.SimCommands;
 using torneTec.Veos.Libraries.SimulationCore.SimTrace;
 
+using InstructionSetArchitecture = torneTec.Veos.Libraries.DataModel.InstructionSetArchitecture;
+
 namespace torneTec.Veos.Components.VpuManager.Internal;
 
 internal sealed class SimulationSystem : ISimulationSystem, IDisposable

@@ -3,13 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using torneTec.Veos.Components.ApplicationCoreServices.Environment;
-using torneTec.Veos.Components.VpuHostAccess.DataAccess.DataContracts;
 using torneTec.Veos.Contracts.DataContracts;
 using torneTec.Veos.Contracts.VeosKernel;
-using torneTec.Veos.Foundation.Extensions.String;
-using torneTec.Veos.Foundation.Logger;
 using torneTec.Veos.Libraries.DataModel;
-using torneTec.Veos.Libraries.DataModel.Extensions;
 using torneTec.Veos.Libraries.SimulationCore.Config;
 using torneTec.Veos.Libraries.SimulationCore.Processes;
 using torneTec.Veos.Libraries.SimulationCore.Timers;
@@ -19,6 +15,7 @@ using Google.Protobuf.WellKnownTypes;
 using Timestamp = Google.Protobuf.WellKnownTypes.Timestamp;
 using DataModel = torneTec.Veos.Libraries.DataModel;
 using ConnectionType = torneTec.Veos.Contracts.DataContracts.ConnectionType;
+using ApplicationProcessKind = torneTec.Veos.Contracts.VeosKernel.ApplicationProcessKind;
 
 namespace torneTec.Veos.Components.VpuManager.Internal.SpecificVpus
 {

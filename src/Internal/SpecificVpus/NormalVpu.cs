@@ -16,7 +16,6 @@ using torneTec.Veos.Libraries.DataModel;
 using torneTec.Veos.Libraries.SimulationCore;
 using torneTec.Veos.Libraries.SimulationCore.Config;
 using torneTec.Veos.Libraries.SimulationCore.Processes;
-using torneTec.Veos.Libraries.SimulationCore.Processes.ProcessUtilities;
 using torneTec.Veos.Libraries.SimulationCore.Timers;
 using torneTec.Veos.Libraries.VeosCore;
 using torneTec.Veos.Libraries.VeosCore.Exceptions;

@@ -11,6 +11,7 @@ using torneTec.Veos.Libraries.SimulationCore.Processes;
 using torneTec.Veos.Libraries.SimulationCore.Timers;
 using Google.Protobuf.WellKnownTypes;
 using Timestamp = Google.Protobuf.WellKnownTypes.Timestamp;
+using ApplicationProcessKind = torneTec.Veos.Contracts.VeosKernel.ApplicationProcessKind;
 
 namespace torneTec.Veos.Components.VpuManager.Internal.SpecificVpus
 {

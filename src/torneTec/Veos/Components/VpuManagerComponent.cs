@@ -3,6 +3,7 @@ namespace torneTec.Veos.Components
   using torneTec.Veos.Components.Foundation;
   using torneTec.Veos.Components.Foundation.Contracts;
   using torneTec.Veos.Components.Foundation.DependencyDeclaration.Attributes;
+  using torneTec.Veos.Components.VpuManager.Internal;
 
   public sealed class VpuManagerComponent : ComponentBase
   {
@@ -29,6 +30,9 @@ namespace torneTec.Veos.Components
 
     [RequiringPort]
     public static IPortCommunication PortCommunication { get; set; }
+
+    [ProvidingPort]
+    public IVpuManager VpuManager { get; } = new VpuManagerPart();
 
     /// <summary>
     /// The component runs on its own working thread; Start and Shutdown have nothing extra to do.
