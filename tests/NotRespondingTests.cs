@@ -102,14 +102,36 @@ public sealed class NotRespondingTests
     Assert.True(WaitUntil(() => KernelDataForwarder.Instance.ShutdownRequests == shutdowns + 1));
   }
 
+  [Fact]
+  public void StopEndsDetectionWhileHangingHostsAreBeingCanceled()
+  {
+    var detector = new NotRespondingDetector(TimeSpan.FromMilliseconds(5));
+    var items = Enumerable.Range(0, 3).Select(_ => new Detectable { DurationOfCurrentEndCall = Hanging, CancelTime = TimeSpan.FromMilliseconds(100) }).ToList();
+    items.ForEach(detector.Add);
+    detector.Start(TimeSpan.FromMilliseconds(50));
+    detector.CancelOnDetection = true;
+    Assert.True(WaitUntil(() => items.Any(item => item.Cancels > 0)));
+
+    var stop = System.Threading.Tasks.Task.Run(detector.Stop);
+
+    Assert.True(stop.Wait(TimeSpan.FromSeconds(5)));
+    detector.Dispose();
+  }
+
   private sealed class Detectable : IRespondingDetectable
   {
     public TimeSpan DurationOfCurrentEndCall { get; set; }
+
+    public TimeSpan CancelTime { get; set; }
+
+    public int Cancels { get; private set; }
 
     public bool IsCanceled => false;
 
     public void Cancel()
     {
+      Cancels++;
+      Thread.Sleep(CancelTime);
     }
   }
 }

@@ -26,7 +26,7 @@ public sealed class NotRespondingDetector : IDisposable
     /// item raises NotRespondingDetected only once per episode.
     /// </summary>
     private readonly Dictionary<IRespondingDetectable, DateTime> notRespondingItems = new Dictionary<IRespondingDetectable, DateTime>();
-    private readonly AutoResetEvent stopDetectorThreadEvent = new AutoResetEvent(false);
+    private readonly ManualResetEvent stopDetectorThreadEvent = new ManualResetEvent(false);
     private volatile bool cancelOnDetection;
     private Thread detectorThread;
     private TimeSpan notRespondingBarrier;
