@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 
 using torneTec.Veos.Contracts.VeosKernel;
@@ -73,6 +74,24 @@ public sealed class SimulationSystemTests
       "Bypassing=true", "Bypassing Port=7", "Bypassing Address Extension=3",
       "DSDAQ=disabled", "RTT=false", "XCP=disabled", "XCP Port=9"
     }, features);
+  }
+
+  [Fact]
+  public void StepSizeFeaturesAreWrittenWithAPointInAnyCulture()
+  {
+    using var harness = new Harness(Application(ProcessUnit("A", 0.001), MachineUnit("M", 0.05), ExtensionUnit("E", 0.025)));
+    CultureInfo culture = CultureInfo.CurrentCulture;
+    CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+    try
+    {
+      var stepSizes = harness.PreLoad().ApplicationProcesses.Select(process => process.Features.First(feature => feature.Key == "Step Size").Value);
+
+      Assert.Equal(new[] { "0.001", "0.05", "0.025" }, stepSizes);
+    }
+    finally
+    {
+      CultureInfo.CurrentCulture = culture;
+    }
   }
 
   [Fact]

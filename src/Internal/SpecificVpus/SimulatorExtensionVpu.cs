@@ -87,7 +87,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal.SpecificVpus
 
             // An unset step size appears as "-1", matching the -1 nanosecond value used for the
             // same case.
-            AddFeature("Step Size", dataModel.StepSize?.ToString() ?? "-1");
+            AddFeature("Step Size", dataModel.StepSize?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "-1");
 
             return features;
         }
