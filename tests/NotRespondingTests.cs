@@ -112,9 +112,10 @@ public sealed class NotRespondingTests
     detector.CancelOnDetection = true;
     Assert.True(WaitUntil(() => items.Any(item => item.Cancels > 0)));
 
-    var stop = System.Threading.Tasks.Task.Run(detector.Stop);
+    var stop = new Thread(detector.Stop) { IsBackground = true };
+    stop.Start();
 
-    Assert.True(stop.Wait(TimeSpan.FromSeconds(5)));
+    Assert.True(stop.Join(TimeSpan.FromSeconds(5)));
     detector.Dispose();
   }
 
