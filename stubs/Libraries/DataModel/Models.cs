@@ -325,7 +325,7 @@ internal sealed class SimulationObjectNullableConverter : JsonConverterFactory
 
     public override void Write(Utf8JsonWriter writer, SimulationObjectNullable<T> value, JsonSerializerOptions options)
     {
-      JsonSerializer.Serialize(writer, value.Value, options);
+      throw new NotSupportedException();
     }
   }
 }
