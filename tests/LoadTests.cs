@@ -84,6 +84,7 @@ public sealed class LoadTests
     mac.FileReferences.MachineApplicationFiles = [new FileReferenceModel { FullName = "/vm/a.img" }];
     var raci = MachineUnit("R", 0.05);
     raci.HypervisorConnectionSettings.ConnectionType = ConnectionType.RACI;
+    raci.FileReferences.MachineApplicationFiles = null;
     using var harness = new Harness(Application(mac, raci), () => LocalSettings.IsBusAccessManagerEnabled = false);
 
     harness.PreLoad();
@@ -99,6 +100,7 @@ public sealed class LoadTests
     TargetMachineData other = harness.Host.Client("R").LoadData.TargetMachine;
     Assert.Equal(Contracts.DataContracts.ConnectionType.Raci, other.ConnectionType);
     Assert.Null(other.MacRange);
+    Assert.Empty(other.ApplicationFilePaths);
   }
 
   [Fact]

@@ -64,7 +64,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
                 {
                     ApplicationFilePaths =
                     {
-                        targetMachine.FileReferences.MachineApplicationFiles?.Select(file => file.FullName)
+                        targetMachine.FileReferences.MachineApplicationFiles?.Select(file => file.FullName) ?? Enumerable.Empty<string>()
                     },
                     ConnectionType = Convert(targetMachine.HypervisorConnectionSettings.ConnectionType),
                     MacRange = targetMachine.HypervisorConnectionSettings.MacRange?.ToList(),

@@ -158,10 +158,9 @@ namespace torneTec.Veos.Components.VpuManager.Internal.SpecificVpus
 
         private TargetMachineData CreateTargetMachineData()
         {
-            // This is null when the model has no application file list. The collection initializer
-            // below hands it to Add on a protobuf repeated field, so a null list needs care before
-            // it gets there.
-            IEnumerable<string> applicationFileNames = this.dataModel.FileReferences.MachineApplicationFiles?.Select(file => file.FullName);
+            // A model without an application file list gives no paths, because Add on the protobuf
+            // repeated field below does not take null.
+            IEnumerable<string> applicationFileNames = this.dataModel.FileReferences.MachineApplicationFiles?.Select(file => file.FullName) ?? Enumerable.Empty<string>();
 
             var connectionType = GetConnectionType();
             // This may be null, and then the field stays unset in the message.
