@@ -259,9 +259,8 @@ namespace torneTec.Veos.Components.VpuManager.Internal
             var busController = this.controllers.FirstOrDefault(checkBusController => ((protocolType.Equals((byte)BusType.CAN) && checkBusController.ControllerType == BusProtocolType.Ethernet) ^ checkBusController.ControllerType != BusProtocolType.Ethernet) && checkBusController.ControllerId == controllerId);
             if (busController != null)
             {
-                // This dereferences BusMessageToTransmit without a null check, unlike
-                // ConfirmBusMessage.
-                var busMessage = busController.TxMessages.FirstOrDefault(checkBusMessage => checkBusMessage.BusMessageToTransmit.FrameIdentifier == messageId);
+                // Entries without a message to transmit are skipped, as in ConfirmBusMessage.
+                var busMessage = busController.TxMessages.FirstOrDefault(checkBusMessage => checkBusMessage.BusMessageToTransmit != null && checkBusMessage.BusMessageToTransmit.FrameIdentifier == messageId);
                 if (busMessage != null)
                 {
                     uint jitter = 0U;
