@@ -42,15 +42,18 @@ namespace torneTec.Veos.Components.VpuManager.Internal.SimCommands
 
         public void Add(TriggerEvent triggerEvent)
         {
-            lock (this.triggerEvents)
+            // The lookup is locked before the group, in the same order as Remove, so an add and a
+            // remove on two threads cannot deadlock.
+            lock (TriggerEventsLookup)
             {
-                this.triggerEvents.Add(triggerEvent);
-                lock (TriggerEventsLookup)
+                lock (this.triggerEvents)
                 {
-                    // The latest group to add an id owns it; removing that id then cancels it only
-                    // in that group.
-                    TriggerEventsLookup[triggerEvent.TriggerEventId] = this;
+                    this.triggerEvents.Add(triggerEvent);
                 }
+
+                // The latest group to add an id owns it; removing that id then cancels it only
+                // in that group.
+                TriggerEventsLookup[triggerEvent.TriggerEventId] = this;
             }
         }
 
