@@ -410,7 +410,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
 
     public void OnBusEventBegins(SimulationTime currentTime, int handleId)
     {
-      this.currentLocalTime = this.timer.ConvertGlobalTimeToLocalTime(currentTime);
+      this.UpdateCurrentLocalTime(this.timer.ConvertGlobalTimeToLocalTime(currentTime));
       this.vpuAccessorClient.BusTriggerAsync(handleId);
     }
 
