@@ -270,11 +270,11 @@ namespace torneTec.Veos.Components.VpuManager.Internal
             {
                 if (vpuPortAccessorHelper.Direction == VpuPortDirection.OutputFromSimulation)
                 {
-                    writeVpuPortAccessorHelpers.Add(vpuPortAccessorHelper);
+                    readVpuPortAccessorHelpers.Add(vpuPortAccessorHelper);
                 }
                 else
                 {
-                    readVpuPortAccessorHelpers.Add(vpuPortAccessorHelper);
+                    writeVpuPortAccessorHelpers.Add(vpuPortAccessorHelper);
                 }                
             }
         }
