@@ -214,8 +214,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
 			if (envVariables.Contains("CTCHOME"))
 			{
 
-				// An existing CTC_DATA_PATH is left as is, and then measurementOutputFolder stays
-				// empty.
+				// An existing CTC_DATA_PATH is left as is and names the measurement folder.
 				if (!envVariables.Contains("CTC_DATA_PATH"))
 				{
 					var tempFolder = Environment.GetEnvironmentVariable("Temp");
@@ -230,6 +229,10 @@ namespace torneTec.Veos.Components.VpuManager.Internal
 						// Setting it here makes processes started later by this process write
 						// their measurement data into this folder.
 						Environment.SetEnvironmentVariable("CTC_DATA_PATH", this.measurementOutputFolder);
+				}
+				else
+				{
+					this.measurementOutputFolder = envVariables["CTC_DATA_PATH"].ToString();
 				}
 			}
 		}
