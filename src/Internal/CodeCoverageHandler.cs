@@ -114,9 +114,8 @@ namespace torneTec.Veos.Components.VpuManager.Internal
 								}
 
 								// run ctc2html.exe
-								if (this.RunWithTimeout(pathChecker, postFilePath, 2000))
+								if (this.RunWithTimeout(pathChecker, postFilePath, 2000) && this.StartProcess(ctc2HtmlExePath, ctc2HtmlParam))
 								{
-									this.StartProcess(ctc2HtmlExePath, ctc2HtmlParam);
 									doWorkEventArgs.Result = outputFolder;
 									bw.ReportProgress(100, outputFolder);
 								}
@@ -186,6 +185,8 @@ namespace torneTec.Veos.Components.VpuManager.Internal
 				{
 					if (!process.WaitForExit(CtcConvTimeout))
 					{
+						process.Kill();
+						process.Close();
 						throw new Exception("Timeout occurred on CTC Code coverage generation");
 					}
 				}
