@@ -48,7 +48,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
 
 					// Only one client is accepted per listener; a new accept is started only
 					// through a restart.
-					this.tcpListener.BeginAcceptTcpClient(this.CompleteAcceptTcpClient, null);
+					this.tcpListener.BeginAcceptTcpClient(this.CompleteAcceptTcpClient, this.tcpListener);
 
 					this.DebugOutput("LISTENER STARTED");
 				}
@@ -119,8 +119,8 @@ namespace torneTec.Veos.Components.VpuManager.Internal
 				try
 				{
 					// After CloseSocketService the accept callback still runs, and this check
-					// keeps it from touching the stopped listener.
-					if (this.isDisposed == false && this.tcpListener != null)
+					// keeps it from touching the stopped listener or one started since.
+					if (this.isDisposed == false && this.tcpListener != null && ar.AsyncState == this.tcpListener)
 					{
 						this.connectedTcpClient = this.tcpListener.EndAcceptTcpClient(ar);
 
