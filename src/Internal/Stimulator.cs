@@ -70,6 +70,10 @@ namespace torneTec.Veos.Components.VpuManager.Internal
                         existingSimulusVariable.SignalGenerator.SampleTimeInterval =
                             stimulusVariable.SignalGenerator.SampleTimeInterval;
                         existingSimulusVariable.SignalGenerator.SignalType = stimulusVariable.SignalGenerator.SignalType;
+                        // The compiled signal took its parameters and XY values when it was
+                        // compiled, so it is given the new ones as well.
+                        compiledSignals[existingSimulusVariable].SignalParameters = stimulusVariable.SignalGenerator.SignalParameters;
+                        compiledSignals[existingSimulusVariable].XYValues = stimulusVariable.SignalGenerator.XyValues;
                     }
                 }
             }
