@@ -91,9 +91,9 @@ namespace torneTec.Veos.Components.VpuManager.Internal
         {
             lock (accessLock)
             {
-                double value = 0;
                 foreach (IStimulusVariable stimulusVariable in compiledSignals.Keys)
                 {
+                    double value = 0;
                     ISignalGenerator signalGenerator = stimulusVariable.SignalGenerator;
                     if (signalGenerator.Enabled && currentTime >= signalGenerator.StartTime
                         && currentTime <= signalGenerator.StopTime)
@@ -145,7 +145,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
 
         private ICompiledSignal CompileSignal(ISignalGenerator signalGenerator, IStimulusVariable stimulusVariable)
         {
-            var provider = new CSharpCodeProvider();
+            using var provider = new CSharpCodeProvider();
 
             Assembly executingAssembly = Assembly.GetExecutingAssembly();
 
