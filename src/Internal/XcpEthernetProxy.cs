@@ -34,12 +34,12 @@ namespace torneTec.Veos.Components.VpuManager.Internal
         /// <summary>
         /// The task that aggregates data and sends it to the target
         /// </summary>
-        private Thread receiverTask;
+        private volatile Thread receiverTask;
 
         /// <summary>
         /// Set to true when ethernet proxy to be stopped.
         /// </summary>
-        private bool stopTasks;
+        private volatile bool stopTasks;
 
         #region Construction
 
