@@ -53,7 +53,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
 				this.DebugOutput("LISTENER NOT STARTED: {0}", e.Message);
 
 				// A failed start calls restart, but isDisposed is still true from construction or
-				// closing, so nothing is retried.
+				// closing, so the start is retried by the next accept on the unstarted listener.
 				this.RestartSocketService();
 			}
 
@@ -111,7 +111,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
 					this.DebugOutput("CLIENT ACCEPTED");
 				}
 			}
-			catch (SocketException e)
+			catch (Exception e) when (e is SocketException || e is InvalidOperationException)
 			{
 				this.DebugOutput("CLIENT NOT ACCEPTED: {0}", e.Message);
 
