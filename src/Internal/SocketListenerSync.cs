@@ -93,7 +93,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
 
 		/// <summary>
 		/// Blocks until a client connects; when several clients connect one after another, the last
-		/// one replaces the earlier reference.
+		/// one replaces the earlier one, which is closed.
 		/// </summary>
 		public void AcceptClient()
 		{
@@ -106,6 +106,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
 			{
 				if (this.tcpListener != null)
 				{
+					this.connectedTcpClient?.Close();
 					this.connectedTcpClient = this.tcpListener.AcceptTcpClient();
 
 					this.DebugOutput("CLIENT ACCEPTED");
