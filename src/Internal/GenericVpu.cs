@@ -130,7 +130,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
       // host calls.
       simulatorProcess.EndStart(LocalSettings.ProcessStartTimeout, token);
       isProcessRunning = true;
-      SimulationContext.ProcessJob?.AddProcess("Simulation System", simulatorProcess.Handle);
+      SimulationContext.ProcessJob?.AddProcess(VpuManagerComponent.ModuleName, simulatorProcess.Handle);
 
       // The process id is narrowed to uint and shared by load data, application process and client
       // so that all three refer to the same host.
@@ -184,7 +184,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
       catch (Exception ex)
       {
         isShutdownNeeded = true;
-        LogHelper.Log("Simulation System", ex, "unloading " + ApplicationProcess.Name);
+        LogHelper.Log(VpuManagerComponent.ModuleName, ex, "unloading " + ApplicationProcess.Name);
         LogHelper.SubmitMessage(new CouldNotUnloadMessage(ApplicationProcess.Name));
       }
     }
@@ -237,7 +237,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
       }
       catch (Exception ex)
       {
-        LogHelper.Log("Simulation System", ex, "shutting down " + ApplicationProcess.Name);
+        LogHelper.Log(VpuManagerComponent.ModuleName, ex, "shutting down " + ApplicationProcess.Name);
         LogHelper.SubmitMessage(new CouldNotUnloadMessage(ApplicationProcess.Name));
         // Clearing the flag skips EndStopHostProcess and Shutdown for this unit after a failed
         // restart.
@@ -262,7 +262,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
       }
       catch (Exception ex)
       {
-        LogHelper.Log("Simulation System", ex, "shutting down " + ApplicationProcess.Name);
+        LogHelper.Log(VpuManagerComponent.ModuleName, ex, "shutting down " + ApplicationProcess.Name);
         LogHelper.SubmitMessage(new CouldNotUnloadMessage(ApplicationProcess.Name));
         isShutdownNeeded = false;
         return;
@@ -270,7 +270,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
 
       // The restarted process joins the process job as well, so it is tied to the same job as the
       // first one.
-      SimulationContext.ProcessJob?.AddProcess("Simulation System", simulatorProcess.Handle);
+      SimulationContext.ProcessJob?.AddProcess(VpuManagerComponent.ModuleName, simulatorProcess.Handle);
     }
 
     public void Shutdown()
@@ -289,7 +289,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
       }
       catch (Exception ex)
       {
-        LogHelper.Log("Simulation System", ex, "shutting down " + ApplicationProcess.Name);
+        LogHelper.Log(VpuManagerComponent.ModuleName, ex, "shutting down " + ApplicationProcess.Name);
         LogHelper.SubmitMessage(new CouldNotUnloadMessage(ApplicationProcess.Name));
       }
     }
@@ -436,7 +436,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
       isShutdownNeeded = true;
 
       hostAccessorClient.Detectable.Cancel();
-      KernelDataForwarder.Instance.TerminateSimulation("Simulation System");
+      KernelDataForwarder.Instance.TerminateSimulation(VpuManagerComponent.ModuleName);
     }
   }
 }

@@ -326,7 +326,7 @@ internal sealed class SimulationSystem : ISimulationSystem, IDisposable
     // stop responding.
     if (!starvationDetected && simulationContext.PortCommunicationMaster.DetectAndLogDeadlocks(globalSimulationData.SimulationTickCounter))
     {
-      KernelDataForwarder.Instance.TerminateSimulation("Simulation System");
+      KernelDataForwarder.Instance.TerminateSimulation(VpuManagerComponent.ModuleName);
       starvationDetected = true;
     }
 

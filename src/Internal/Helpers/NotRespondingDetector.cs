@@ -43,7 +43,7 @@ public sealed class NotRespondingDetector : IDisposable
         // creating a thread.
         if (this.detectingInterval <= TimeSpan.Zero)
         {
-            LogFile.Default.Trace("Simulation System", "Responding Detector Thread will not be started.");
+            LogFile.Default.Trace(VpuManagerComponent.ModuleName, "Responding Detector Thread will not be started.");
         }
     }
 
@@ -131,7 +131,7 @@ public sealed class NotRespondingDetector : IDisposable
             Name = ThreadName
         };
 
-        LogFile.Default.Trace("Simulation System", "Starting Responding Detector Thread...");
+        LogFile.Default.Trace(VpuManagerComponent.ModuleName, "Starting Responding Detector Thread...");
 
         this.detectorThread.Start();
     }
@@ -146,7 +146,7 @@ public sealed class NotRespondingDetector : IDisposable
         Thread localDetectorThread = Interlocked.Exchange(ref this.detectorThread, null);
         if (localDetectorThread != null)
         {
-            LogFile.Default.Trace("Simulation System", "Stopping Responding Detector Thread...");
+            LogFile.Default.Trace(VpuManagerComponent.ModuleName, "Stopping Responding Detector Thread...");
 
             this.stopDetectorThreadEvent.Set();
             // Join must happen outside the lock, because the detector thread holds that lock
@@ -162,7 +162,7 @@ public sealed class NotRespondingDetector : IDisposable
 
     private void Detecting()
     {
-        LogFile.Default.Trace("Simulation System", "Responding Detector Thread started.");
+        LogFile.Default.Trace(VpuManagerComponent.ModuleName, "Responding Detector Thread started.");
 
         try
         {
@@ -172,10 +172,10 @@ public sealed class NotRespondingDetector : IDisposable
         {
             // Any exception from a detectable item or an event handler ends detection and asks the
             // simulator to shut down instead of being lost on a background thread.
-            KernelDataForwarder.Instance.RequestSimulatorShutdown("Simulation System", ex, "detecting not responding host processes");
+            KernelDataForwarder.Instance.RequestSimulatorShutdown(VpuManagerComponent.ModuleName, ex, "detecting not responding host processes");
         }
 
-        LogFile.Default.Trace("Simulation System", "Responding Detector Thread stopped.");
+        LogFile.Default.Trace(VpuManagerComponent.ModuleName, "Responding Detector Thread stopped.");
     }
 
     private void DetectingInternal()

@@ -101,7 +101,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal.SpecificVpus
             IDirectoryAccess simulationSystemDirectory = environment.ApplicationRootDirectory.X64BinaryFilesFolder;
 
             var simulatorProcess = SimulatorProcessFactory.Instance.CreateHostProcess(
-                "Simulation System",
+                VpuManagerComponent.ModuleName,
                 simulationSystemDirectory,
                 ProcessUtilities.VmHost.ProcessNameToStart,
                 Identifier,

@@ -201,7 +201,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal.SpecificVpus
             }
 
             ISimulatorProcess process = SimulatorProcessFactory.Instance.CreateHostProcess(
-                "Simulation System",
+                VpuManagerComponent.ModuleName,
                 binDirectory, ProcessUtilities.VpuHost.ProcessNameToStart, Identifier, CrashBehavior.IndicateFailure, simulationContext.LogFile);
 
             // The library search path is set only on Linux, after the process object exists,

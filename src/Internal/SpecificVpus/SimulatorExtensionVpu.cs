@@ -96,7 +96,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal.SpecificVpus
         {
             var binaryFilesPath = environment.ApplicationRootDirectory.X64BinaryFilesFolder;
             return SimulatorProcessFactory.Instance.CreateHostProcess(
-                "Simulation System",
+                VpuManagerComponent.ModuleName,
                 binaryFilesPath,
                 ProcessUtilities.SimulatorExtensionHost.ProcessNameToStart,
                 Identifier,
@@ -313,7 +313,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal.SpecificVpus
         private SimulatorExtensionData CreateSimulatorExtensionData()
         {
             string processIdentifier = dataModel.ExtensionType;
-            string binaryFilePath = SimulatorExtensionHelper.GetBinaryFilePath("Simulation System", processIdentifier);
+            string binaryFilePath = SimulatorExtensionHelper.GetBinaryFilePath(VpuManagerComponent.ModuleName, processIdentifier);
             string portCommunicationSessionId = GetPortCommunicationSessionId();
             var data = new SimulatorExtensionData
             {
