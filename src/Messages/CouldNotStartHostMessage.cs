@@ -12,8 +12,8 @@ namespace torneTec.Veos.Components.VpuManager.Messages
             : base(Severity.Fatal)
         {
             ModuleName = "VpuManager";
-            MainModuleNumber = 99;
-            SubModuleNumber = 120;
+            MainModuleNumber = VpuManagerComponent.MainModuleNumber;
+            SubModuleNumber = VpuManagerComponent.SubModuleNumber;
             MessageCode = 13;
             DialogFormat = DialogFormat.StructuredAndDetailedText;
             AddParameter(applicationProcessType);

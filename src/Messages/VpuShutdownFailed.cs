@@ -11,9 +11,9 @@ namespace torneTec.Veos.Components.VpuManager.Messages
         public VpuShutdownFailed(object vpu)
             : base(Severity.Error)
         {
-            ModuleName = "VpuManager";
-            MainModuleNumber = 99;
-            SubModuleNumber = 800;
+            ModuleName = VpuManagerComponent.ModuleName;
+            MainModuleNumber = VpuManagerComponent.MainModuleNumber;
+            SubModuleNumber = VpuManagerComponent.SubModuleNumber;
             MessageCode = 13;
             DialogFormat = DialogFormat.ShowInMessageBox;
 

@@ -12,9 +12,9 @@ namespace torneTec.Veos.Components.VpuManager.Messages
         public VpuTriggerFailed(object vpu, double simulationTime)
             : base(Severity.Error)
         {
-            ModuleName = "VpuManager";
-            MainModuleNumber = 99;
-            SubModuleNumber = 800;
+            ModuleName = VpuManagerComponent.ModuleName;
+            MainModuleNumber = VpuManagerComponent.MainModuleNumber;
+            SubModuleNumber = VpuManagerComponent.SubModuleNumber;
             MessageCode = 14;
             DialogFormat = DialogFormat.ShowInMessageBox;
 
