@@ -275,27 +275,27 @@ internal sealed class SimulationSystem : ISimulationSystem, IDisposable
 
   private void CreateVpusForApplicationProcesses()
   {
-    // Ids start at 1. hostAccessId goes up only after a real-time-testing process, so such a
-    // process and the ones following it up to the next one share an id; for example flags [yes,
-    // no, yes] give 1, 2, 2.
-    uint simulatorProcessId = 1;
-    uint hostAccessId = 1;
+    // Indices start at 1. applicationIndexWithRtt goes up only after a real-time-testing process,
+    // so such a process and the ones following it up to the next one share an index; for example
+    // flags [yes, no, yes] give 1, 2, 2.
+    uint applicationIndex = 1;
+    uint applicationIndexWithRtt = 1;
 
     // Every normal VPU is given the total process count and the count of real-time-testing
     // processes.
-    uint sim = (uint)executableApplicationDataModel.ApplicationProcesses.Count;
-    uint rtPe = (uint)executableApplicationDataModel.ApplicationProcesses.Count(proc => proc.IsRealTimeTestingEnabled());
+    uint totalApplicationsCount = (uint)executableApplicationDataModel.ApplicationProcesses.Count;
+    uint totalApplicationsWithRttCount = (uint)executableApplicationDataModel.ApplicationProcesses.Count(proc => proc.IsRealTimeTestingEnabled());
 
     foreach (var applicationProcess in executableApplicationDataModel.ApplicationProcesses)
     {
-      var vpu = new NormalVpu(executableApplicationDataModel, applicationProcess, simulatorProcessId, sim, hostAccessId, rtPe, simulationContext, loggingSettings);
+      var vpu = new NormalVpu(executableApplicationDataModel, applicationProcess, applicationIndex, totalApplicationsCount, applicationIndexWithRtt, totalApplicationsWithRttCount, simulationContext, loggingSettings);
       var genericVpu = new GenericVpu(environment, vpu, simulationContext);
       vpus.Add(genericVpu);
 
-      simulatorProcessId++;
+      applicationIndex++;
       if (applicationProcess.IsRealTimeTestingEnabled())
       {
-        hostAccessId++;
+        applicationIndexWithRtt++;
       }
     }
   }
