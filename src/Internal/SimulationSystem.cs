@@ -69,7 +69,7 @@ internal sealed class SimulationSystem : ISimulationSystem, IDisposable
 
     // Cleared on every PreLoad so a deadlock found in an earlier run does not suppress termination
     // in this one.
-    starvationDetected = false;
+    deadlockDetected = false;
     simulationContext.NotRespondingDetector.Start(LocalSettings.NotRespondingBarrier);
 
     return CreateExecutableApplication(executableApplicationDataModel, vpus);
@@ -324,10 +324,10 @@ internal sealed class SimulationSystem : ISimulationSystem, IDisposable
   {
     // Deadlock detection leads to a single termination request per run, however many processes
     // stop responding.
-    if (!starvationDetected && simulationContext.PortCommunicationMaster.DetectAndLogDeadlocks(globalSimulationData.SimulationTickCounter))
+    if (!deadlockDetected && simulationContext.PortCommunicationMaster.DetectAndLogDeadlocks(globalSimulationData.SimulationTickCounter))
     {
       KernelDataForwarder.Instance.TerminateSimulation(VpuManagerComponent.ModuleName);
-      starvationDetected = true;
+      deadlockDetected = true;
     }
 
     // Assumes that every detectable the detector reports belongs to one of the VPUs in this list.
@@ -380,7 +380,7 @@ internal sealed class SimulationSystem : ISimulationSystem, IDisposable
 
   private CancellationTokenSource cancellationTokenSource = new();
 
-  private bool starvationDetected;
+  private bool deadlockDetected;
 
   private readonly IExecutableApplication executableApplicationDataModel;
 
