@@ -383,11 +383,10 @@ namespace torneTec.Veos.Components.VpuManager.Internal
     {
       LogHelper.SubmitMessage(new ContinuingMessage(ApplicationProcess.Name));
 
-      // The host returns its next step in local time, despite the variable name; it is converted
-      // before it is returned.
-      SimulationTime globalTime = hostAccessorClient.Continue();
+      // The host returns its next step in local time; it is converted before it is returned.
+      SimulationTime nextLocalStepTime = hostAccessorClient.Continue();
 
-      return ConvertVpuLocalToGlobalTime(globalTime);
+      return ConvertVpuLocalToGlobalTime(nextLocalStepTime);
     }
 
     public SimulationTime ConvertVpuLocalToGlobalTime(SimulationTime vpuLocalTime)
