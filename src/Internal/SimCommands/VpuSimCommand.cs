@@ -14,8 +14,8 @@ namespace torneTec.Veos.Components.VpuManager.Internal.SimCommands
     internal sealed class VpuSimCommand : SimCommand
     {
         readonly SimulationContext simulationContext;
-        readonly List<VpuStepTriggers> vpuSimStepCommands = new List<VpuStepTriggers>(16);
-        readonly Dictionary<GenericVpu, VpuStepTriggers> vpuSimStepCommandsIndex = new Dictionary<GenericVpu, VpuStepTriggers>(16);
+        readonly List<VpuStepTriggers> vpuStepTriggers = new List<VpuStepTriggers>(16);
+        readonly Dictionary<GenericVpu, VpuStepTriggers> vpuStepTriggersIndex = new Dictionary<GenericVpu, VpuStepTriggers>(16);
 
         public VpuSimCommand(SimulationTime triggerTime, SimulationContext simulationContext)
             : base(triggerTime, SimCommandKind.Standard)
@@ -23,13 +23,13 @@ namespace torneTec.Veos.Components.VpuManager.Internal.SimCommands
             this.simulationContext = simulationContext;
         }
 
-        public VpuSimCommand(SimulationTime triggerTime, SimulationContext simulationContext, GenericVpu periodicTriggerVpu, StepFlags stepFlags)
+        public VpuSimCommand(SimulationTime triggerTime, SimulationContext simulationContext, GenericVpu vpu, StepFlags stepFlags)
             : base(triggerTime, SimCommandKind.Standard)
         {
             this.simulationContext = simulationContext;
-            var stepTriggers = new VpuStepTriggers(periodicTriggerVpu, stepFlags);
-            vpuSimStepCommands.Add(stepTriggers);
-            vpuSimStepCommandsIndex.Add(periodicTriggerVpu, stepTriggers);
+            var stepTriggers = new VpuStepTriggers(vpu, stepFlags);
+            vpuStepTriggers.Add(stepTriggers);
+            vpuStepTriggersIndex.Add(vpu, stepTriggers);
         }
 
         private bool Triggered { get; set; }
@@ -40,7 +40,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal.SimCommands
         /// </summary>
         public void AddStepTrigger(GenericVpu vpu)
         {
-            lock (vpuSimStepCommands)
+            lock (vpuStepTriggers)
             {
                 GetVpuStepTriggers(vpu).AddStepFlags(StepFlags.Step);
             }
@@ -48,20 +48,20 @@ namespace torneTec.Veos.Components.VpuManager.Internal.SimCommands
 
         public void RemoveStepTrigger(GenericVpu vpu)
         {
-            lock (vpuSimStepCommands)
+            lock (vpuStepTriggers)
             {
-                if (vpuSimStepCommandsIndex.TryGetValue(vpu, out VpuStepTriggers stepTrigger))
+                if (vpuStepTriggersIndex.TryGetValue(vpu, out VpuStepTriggers stepTrigger))
                 {
                     stepTrigger.RemoveStepTrigger();
                 }
             }
         }
 
-        public void AddBusTrigger(GenericVpu process)
+        public void AddBusTrigger(GenericVpu vpu)
         {
-            lock (vpuSimStepCommands)
+            lock (vpuStepTriggers)
             {
-                GetVpuStepTriggers(process).AddStepFlags(StepFlags.Bus);
+                GetVpuStepTriggers(vpu).AddStepFlags(StepFlags.Bus);
             }
         }
 
@@ -87,13 +87,13 @@ namespace torneTec.Veos.Components.VpuManager.Internal.SimCommands
 
                 List<Exception> exceptions = null;
                 // The count is taken once so triggers added during this step are not run in it.
-                int count = vpuSimStepCommands.Count;
+                int count = vpuStepTriggers.Count;
                 // Begin
                 for (var i = 0; i < count; ++i)
                 {
                     try
                     {
-                        vpuSimStepCommands[i].BeginTrigger(Priority.TriggerTime);
+                        vpuStepTriggers[i].BeginTrigger(Priority.TriggerTime);
                     }
                     catch (Exception e)
                     {
@@ -106,7 +106,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal.SimCommands
                 {
                     try
                     {
-                        vpuSimStepCommands[i].EndTrigger();
+                        vpuStepTriggers[i].EndTrigger();
                     }
                     catch (Exception e)
                     {
@@ -136,11 +136,11 @@ namespace torneTec.Veos.Components.VpuManager.Internal.SimCommands
         /// </summary>
         private VpuStepTriggers GetVpuStepTriggers(GenericVpu vpu)
         {
-            if (!vpuSimStepCommandsIndex.TryGetValue(vpu, out VpuStepTriggers stepTriggers))
+            if (!vpuStepTriggersIndex.TryGetValue(vpu, out VpuStepTriggers stepTriggers))
             {
                 stepTriggers = new VpuStepTriggers(vpu);
-                vpuSimStepCommands.Add(stepTriggers);
-                vpuSimStepCommandsIndex.Add(vpu, stepTriggers);
+                vpuStepTriggers.Add(stepTriggers);
+                vpuStepTriggersIndex.Add(vpu, stepTriggers);
             }
 
             return stepTriggers;
