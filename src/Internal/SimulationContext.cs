@@ -150,12 +150,10 @@ internal sealed class SimulationContext
       else
       {
         //no, create a new SimCommand
-        {
-          newSimCommand = new VpuSimCommand(triggerTime, this, stepTriggerVpu, StepFlags.StepTrigger);
-          stepTriggerVpu.NextStepSimCommand = newSimCommand;
-          pendingSimCommands.Add(triggerTime, newSimCommand);
-          priorityQueue.Enqueue(newSimCommand);
-        }
+        newSimCommand = new VpuSimCommand(triggerTime, this, stepTriggerVpu, StepFlags.StepTrigger);
+        stepTriggerVpu.NextStepSimCommand = newSimCommand;
+        pendingSimCommands.Add(triggerTime, newSimCommand);
+        priorityQueue.Enqueue(newSimCommand);
       }
     }
   }

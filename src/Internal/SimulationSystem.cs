@@ -332,8 +332,7 @@ internal sealed class SimulationSystem : ISimulationSystem, IDisposable
 
     // Assumes that every detectable the detector reports belongs to one of the VPUs in this list.
     GenericVpu? vpu = vpus.Find(v => v.Detectable == e.Detectable);
-    bool showMessage = vpu!.ShowNotRespondingMessage;
-    if (showMessage)
+    if (vpu!.ShowNotRespondingMessage)
     {
       LogHelper.SubmitMessage(new HostProcessNotRespondingMessage(LocalSettings.NotRespondingBarrier, vpu.ApplicationProcess.Name));
     }
@@ -342,8 +341,7 @@ internal sealed class SimulationSystem : ISimulationSystem, IDisposable
   private void OnRespondingDetected(object sender, RespondingDetectorEventArgs e)
   {
     GenericVpu? vpu = vpus.Find(v => v.Detectable == e.Detectable);
-    bool showMessage = vpu!.ShowNotRespondingMessage;
-    if (showMessage)
+    if (vpu!.ShowNotRespondingMessage)
     {
       LogHelper.SubmitMessage(new HostProcessRespondingAgainMessage(e.Duration, vpu.ApplicationProcess.Name));
     }
@@ -364,13 +362,11 @@ internal sealed class SimulationSystem : ISimulationSystem, IDisposable
   {
     var isLinux = process.TargetSimulationModule.OsType == OsType.Linux;
     var isIntelX86 = process.TargetSimulationModule.InstructionSetArchitecture == InstructionSetArchitecture.IntelX86;
-    var isDaqManagerEnabled = (bool)LocalSettings.IsDaqManagerEnabled;
+    var isDaqManagerEnabled = LocalSettings.IsDaqManagerEnabled;
     var hasEnabled32BitDaqService = process.ExperimentConfiguration.DsDaqService.Value?.Enabled ?? false;
     // All four conditions must hold: Linux, IntelX86, the DAQ service enabled for the process, and
     // the global DAQ manager setting.
-    var hasDaqService = isLinux && isIntelX86 && hasEnabled32BitDaqService && isDaqManagerEnabled;
-
-    return hasDaqService;
+    return isLinux && isIntelX86 && hasEnabled32BitDaqService && isDaqManagerEnabled;
   }
 
   private readonly object lockCancellationTokenSource = new();

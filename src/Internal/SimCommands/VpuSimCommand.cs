@@ -72,7 +72,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal.SimCommands
         /// </summary>
         public override void Trigger()
         {
-            using (var traceScope = new ScopedDurationTrace(Categories.Fcu, "Trigger", Priority.TriggerTime))
+            using (new ScopedDurationTrace(Categories.Fcu, "Trigger", Priority.TriggerTime))
             {
                 Triggered = true;
 

@@ -483,8 +483,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal.SpecificVpus
             try
             {
                 SimulationTime simulationTime = SimulationTime.FromSeconds(rttStepSize);
-                long result = simulationTime.TotalNanoseconds;
-                return result;
+                return simulationTime.TotalNanoseconds;
             }
             catch (ArgumentOutOfRangeException)
             {
@@ -501,8 +500,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal.SpecificVpus
         {
             // Several custom files in one folder add that folder only once. The list is built
             // again on every call, so the order follows the file references.
-            List<string> customLoadDirectoryPaths = dataModel.FileReferences.CustomDownloadFiles.Select(file => file.DirectoryName).Distinct().ToList();
-            return customLoadDirectoryPaths;
+            return dataModel.FileReferences.CustomDownloadFiles.Select(file => file.DirectoryName).Distinct().ToList();
         }
 
         private List<ApplicationProcessFeature> GetFeatures()
@@ -629,16 +627,14 @@ namespace torneTec.Veos.Components.VpuManager.Internal.SpecificVpus
         {
             bool containsVpu = simulationContext.PortCommunicationMaster.ContainsVpu(dataModel.Id);
             // An empty string means this model takes no part in port communication.
-            string portCommunicationSessionId = containsVpu ? simulationContext.PortCommunicationMaster.SessionId.ToString() : string.Empty;
-            return portCommunicationSessionId;
+            return containsVpu ? simulationContext.PortCommunicationMaster.SessionId.ToString() : string.Empty;
         }
 
         private string GetSymbolTableFilePath()
         {
             ISimulationObjectNullable<IFileReference> symbolTableFileReference = dataModel.FileReferences.SymbolTableFile;
             // An empty string, not null, means the model has no symbol table.
-            string result = symbolTableFileReference.HasValue ? symbolTableFileReference.Value!.FullName : "";
-            return result;
+            return symbolTableFileReference.HasValue ? symbolTableFileReference.Value!.FullName : "";
         }
 
         private string? GetTrzFilePath()
