@@ -42,7 +42,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
             base.Connect(simulationModule);
             this.ShutdownFromVpu = false;
             // Resolved so that a missing Osim_SwitchOffVpu symbol makes Connect fail, even though
-            // the address is not used in the shown methods.
+            // this accessor does not use the address.
             this.sabSwitchOffVpuAddress = this.SimulationModule.SymbolTable.Symbols[SabSwitchOffVpuSymbolName].Address;
 
             this.RegisterTargetCallback((CallbackService)CallbackServices.Sab, this.SabCallback);

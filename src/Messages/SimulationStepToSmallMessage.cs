@@ -5,7 +5,7 @@ namespace torneTec.Veos.Components.VpuManager.Messages
   internal sealed class SimulationStepToSmallMessage : VpuManagerMessage
   {
     /// <summary>
-    /// Code 15, not 13 or 14, which are not used by any class shown here.
+    /// Error with code 15 and no parameters, so the text alone must explain the problem.
     /// </summary>
     public SimulationStepToSmallMessage()
     {
