@@ -83,7 +83,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
         /// <summary>
         /// Stores the address of the Osim_TransferredCtrlId symbol from the target, if it was read.
         /// </summary>
-        private uint confirmCtrlId;
+        private uint confirmCtrlIdAddress;
 
         /// <summary>
         /// Stores the address of the Osim_RxControllerId symbol from the target.
@@ -147,11 +147,11 @@ namespace torneTec.Veos.Components.VpuManager.Internal
             this.controllerIdAddress = this.SimulationModule.SymbolTable.Symbols["Osim_RxControllerId"].Address;
 
             // Osim_TransferredCtrlId is resolved only when at least one controller is not
-            // Ethernet. Otherwise confirmCtrlId stays 0, which matches ConfirmBusMessage writing
-            // it only for non-Ethernet controllers.
+            // Ethernet. Otherwise confirmCtrlIdAddress stays 0, which matches ConfirmBusMessage
+            // writing it only for non-Ethernet controllers.
             if (busControllers.Any(ctrl => ctrl.ControllerType != BusProtocolType.Ethernet))
             {
-                this.confirmCtrlId = this.SimulationModule.SymbolTable.Symbols["Osim_TransferredCtrlId"].Address;
+                this.confirmCtrlIdAddress = this.SimulationModule.SymbolTable.Symbols["Osim_TransferredCtrlId"].Address;
             }
 
             // When injection is off here, both addresses stay 0. BusCallback checks for 0, so
@@ -218,7 +218,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
             // controller was configured.
             if (controller.ControllerType != BusProtocolType.Ethernet)
             {
-                this.SimulationModule.WriteTargetValue(this.confirmCtrlId, BitConverter.GetBytes(controller.ControllerId), BaseType.Unsigned16Bit);
+                this.SimulationModule.WriteTargetValue(this.confirmCtrlIdAddress, BitConverter.GetBytes(controller.ControllerId), BaseType.Unsigned16Bit);
             }
 
             // First throws when no Tx entry of this controller carries the confirmed message.
