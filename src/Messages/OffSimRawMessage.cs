@@ -9,7 +9,7 @@ namespace torneTec.Veos.Components.VpuManager.Messages
     /// </summary>
     public class OsimMessageServiceInfo : OffSimRawMessage
     {
-        public OsimMessageServiceInfo(object vpu, string param2)
+        public OsimMessageServiceInfo(object vpu, string targetMessage)
             : base(Severity.INFORMATION)
         {
             // Module name and numbers come from the component constants, so every message here is
@@ -24,7 +24,7 @@ namespace torneTec.Veos.Components.VpuManager.Messages
             // Parameter order is positional, so swapping these two calls changes which value fills
             // which slot.
             AddParameter(vpu);
-            AddParameter(param2);
+            AddParameter(targetMessage);
         }
     }
 
@@ -34,7 +34,7 @@ namespace torneTec.Veos.Components.VpuManager.Messages
     /// </summary>
     public class OsimMessageServiceWarning : OffSimRawMessage
     {
-        public OsimMessageServiceWarning(object vpu, string param2)
+        public OsimMessageServiceWarning(object vpu, string targetMessage)
             : base(Severity.WARNING)
         {
             ModuleName = VpuManagerComponent.ModuleName;
@@ -43,7 +43,7 @@ namespace torneTec.Veos.Components.VpuManager.Messages
             MessageCode = 17;
             DialogFormat = DialogFormat.GlobalButton;
             AddParameter(vpu);
-            AddParameter(param2);
+            AddParameter(targetMessage);
         }
     }
 
@@ -104,7 +104,7 @@ namespace torneTec.Veos.Components.VpuManager.Messages
     /// </summary>
     public class SignalGeneratorCompilationError : OffSimRawMessage
     {
-        public SignalGeneratorCompilationError(object stimulusVariableNam)
+        public SignalGeneratorCompilationError(object stimulusVariableName)
             : base(Severity.ERROR)
         {
             ModuleName = VpuManagerComponent.ModuleName;
@@ -112,13 +112,13 @@ namespace torneTec.Veos.Components.VpuManager.Messages
             SubModuleNumber = VpuManagerComponent.SubModuleNumber;
             MessageCode = 28;
             DialogFormat = DialogFormat.GlobalButton;
-            AddParameter(stimulusVariableNam);
+            AddParameter(stimulusVariableName);
         }
     }
 
     public class LoggingNotEnabled : OffSimRawMessage
     {
-        public LoggingNotEnabled(object param1)
+        public LoggingNotEnabled(object vpu)
             : base(Severity.WARNING)
         {
             ModuleName = VpuManagerComponent.ModuleName;
@@ -126,7 +126,7 @@ namespace torneTec.Veos.Components.VpuManager.Messages
             SubModuleNumber = VpuManagerComponent.SubModuleNumber;
             MessageCode = 39;
             DialogFormat = DialogFormat.GlobalButton;
-            AddParameter(param1);
+            AddParameter(vpu);
         }
     }
 
@@ -189,7 +189,7 @@ namespace torneTec.Veos.Components.VpuManager.Messages
     /// </summary>
     public class SabShutdown : OffSimRawMessage
     {
-        public SabShutdown(double param1)
+        public SabShutdown(double simulationTime)
             : base(Severity.INFORMATION)
         {
             ModuleName = VpuManagerComponent.ModuleName;
@@ -197,7 +197,7 @@ namespace torneTec.Veos.Components.VpuManager.Messages
             SubModuleNumber = VpuManagerComponent.SubModuleNumber;
             MessageCode = 52;
             DialogFormat = DialogFormat.GlobalButton;
-            AddParameter(param1);
+            AddParameter(simulationTime);
         }
     }
 
