@@ -44,10 +44,10 @@ namespace torneTec.Veos.Components.VpuManager.Internal
         {
             lock (accessLock)
             {
-                IStimulusVariable existingSimulusVariable =
+                IStimulusVariable existingStimulusVariable =
                     compiledSignals.Keys.FirstOrDefault(stimulus => stimulus.Id == stimulusVariable.Id);
 
-                if (existingSimulusVariable == null)
+                if (existingStimulusVariable == null)
                 {
                     CreateCompiledSignal(stimulusVariable);
                 }
@@ -55,25 +55,25 @@ namespace torneTec.Veos.Components.VpuManager.Internal
                 {
                     if (stimulusVariable.SignalGenerator.SignalCodeUpdated)
                     {
-                        existingSimulusVariable.SignalGenerator = stimulusVariable.SignalGenerator;
-                        CreateCompiledSignal(existingSimulusVariable);
+                        existingStimulusVariable.SignalGenerator = stimulusVariable.SignalGenerator;
+                        CreateCompiledSignal(existingStimulusVariable);
                     }
                     else
                     {
-                        existingSimulusVariable.SignalGenerator.SignalParameters =
+                        existingStimulusVariable.SignalGenerator.SignalParameters =
                             stimulusVariable.SignalGenerator.SignalParameters;
-                        existingSimulusVariable.SignalGenerator.StartTime =
+                        existingStimulusVariable.SignalGenerator.StartTime =
                             stimulusVariable.SignalGenerator.StartTime;
-                        existingSimulusVariable.SignalGenerator.StopTime =
+                        existingStimulusVariable.SignalGenerator.StopTime =
                             stimulusVariable.SignalGenerator.StopTime;
-                        existingSimulusVariable.SignalGenerator.Enabled = stimulusVariable.SignalGenerator.Enabled;
-                        existingSimulusVariable.SignalGenerator.SampleTimeInterval =
+                        existingStimulusVariable.SignalGenerator.Enabled = stimulusVariable.SignalGenerator.Enabled;
+                        existingStimulusVariable.SignalGenerator.SampleTimeInterval =
                             stimulusVariable.SignalGenerator.SampleTimeInterval;
-                        existingSimulusVariable.SignalGenerator.SignalType = stimulusVariable.SignalGenerator.SignalType;
+                        existingStimulusVariable.SignalGenerator.SignalType = stimulusVariable.SignalGenerator.SignalType;
                         // The compiled signal took its parameters and XY values when it was
                         // compiled, so it is given the new ones as well.
-                        compiledSignals[existingSimulusVariable].SignalParameters = stimulusVariable.SignalGenerator.SignalParameters;
-                        compiledSignals[existingSimulusVariable].XYValues = stimulusVariable.SignalGenerator.XyValues;
+                        compiledSignals[existingStimulusVariable].SignalParameters = stimulusVariable.SignalGenerator.SignalParameters;
+                        compiledSignals[existingStimulusVariable].XYValues = stimulusVariable.SignalGenerator.XyValues;
                     }
                 }
             }
@@ -188,8 +188,8 @@ namespace torneTec.Veos.Components.VpuManager.Internal
                         compileResult.ToString()));
             }
 
-            var assemblies = cr.CompiledAssembly.GetTypes();
-            var compiledSignal = (ICompiledSignal)Activator.CreateInstance(assemblies[0]);
+            var types = cr.CompiledAssembly.GetTypes();
+            var compiledSignal = (ICompiledSignal)Activator.CreateInstance(types[0]);
             compiledSignal.SignalParameters = signalGenerator.SignalParameters;
             return compiledSignal;
         }
