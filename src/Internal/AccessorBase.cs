@@ -46,7 +46,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
     /// </summary>
     internal void FinishCallback()
     {
-      if (!(this.osimCallbackFlagAddress == 0))
+      if (this.osimCallbackFlagAddress != 0)
       {
         this.SimulationModule.WriteTargetValue(this.osimCallbackFlagAddress, new byte[] {1}, BaseType.Int8);
       }

@@ -25,8 +25,8 @@ namespace torneTec.Veos.Components.VpuManager.Internal
 
     private readonly InstructionSetArchitecture architecture;
 
-    public NormalVpu(IApplicationProcess applicationProcess, DomainObjectFactory domainObjectFactory, @SimulationContext simulationContext)
-      : base(CreateDataContractsApplicationProcess(applicationProcess), domainObjectFactory.CreateLoadData(applicationProcess), ProcessNameConstant, applicationProcess.FileSystemIdentifier, @simulationContext)
+    public NormalVpu(IApplicationProcess applicationProcess, DomainObjectFactory domainObjectFactory, SimulationContext simulationContext)
+      : base(CreateDataContractsApplicationProcess(applicationProcess), domainObjectFactory.CreateLoadData(applicationProcess), ProcessNameConstant, applicationProcess.FileSystemIdentifier, simulationContext)
     {
       // Captured once here because the host binary folder is chosen from it later, when the
       // process is created.
@@ -114,7 +114,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
       void AddFeature(string key, string value)
       {
         features.Add(new ApplicationProcessFeature { Key = key, Value = value });
-      };
+      }
 
       var experimentConfiguration = applicationProcess.ExperimentConfiguration;
 

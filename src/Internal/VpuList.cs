@@ -24,8 +24,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
             {
                 // Returns null when no VPU has the id; if several share it, the first in list
                 // order is returned.
-                var result = this.FirstOrDefault(vpu => vpu.VpuObjectModel.Id == guid);
-                return result;
+                return this.FirstOrDefault(vpu => vpu.VpuObjectModel.Id == guid);
             }
         }
         #endregion Properties

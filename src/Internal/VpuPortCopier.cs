@@ -158,9 +158,9 @@ namespace torneTec.Veos.Components.VpuManager.Internal
         {
             foreach (VpuPortCopyInformation connection in connections)
             {
-                connection.ElementCount = connection.ElementCount * (int)sizeof(double);
-                connection.SourceIndex = connection.SourceIndex * (int)sizeof(double);
-                connection.TargetIndex = connection.TargetIndex * (int)sizeof(double);
+                connection.ElementCount = connection.ElementCount * sizeof(double);
+                connection.SourceIndex = connection.SourceIndex * sizeof(double);
+                connection.TargetIndex = connection.TargetIndex * sizeof(double);
             }
 
             return connections;

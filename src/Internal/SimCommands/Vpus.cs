@@ -53,8 +53,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal.SimCommands
                     {
                         // One unit's failure does not stop the others from being ended and
                         // rescheduled; all errors surface together afterwards.
-                        var e = exceptions ?? (exceptions = new List<Exception>());
-                        e.Add(exception);
+                        (exceptions ?? (exceptions = new List<Exception>())).Add(exception);
                     }
                 }
 
