@@ -158,19 +158,19 @@ internal sealed class SimulationContext
     }
   }
 
-  public void AddBusTrigger(SimulationTime triggerTime, GenericVpu stepTriggerVpu)
+  public void AddBusTrigger(SimulationTime triggerTime, GenericVpu busTriggerVpu)
   {
     ThrowIfInvalid(triggerTime);
 
     // A bus trigger at the VPU's own next step time joins that command without taking the lock or
     // touching the dictionary.
-    if (stepTriggerVpu.NextStepSimCommand != null)
+    if (busTriggerVpu.NextStepSimCommand != null)
     {
-      VpuSimCommand nextStepSimCommand = stepTriggerVpu.NextStepSimCommand;
+      VpuSimCommand nextStepSimCommand = busTriggerVpu.NextStepSimCommand;
       if (nextStepSimCommand.Priority.TriggerTime == triggerTime)
       {
         //Same trigger time, just add the bus trigger
-        nextStepSimCommand.AddBusTrigger(stepTriggerVpu);
+        nextStepSimCommand.AddBusTrigger(busTriggerVpu);
         return;
       }
     }
@@ -181,12 +181,12 @@ internal sealed class SimulationContext
       if (pendingSimCommands.TryGetValue(triggerTime, out VpuSimCommand? newSimCommand))
       {
         //Yes, just add the bus trigger
-        newSimCommand.AddBusTrigger(stepTriggerVpu);
+        newSimCommand.AddBusTrigger(busTriggerVpu);
       }
       else
       {
         //no, create a new SimCommand
-        newSimCommand = new VpuSimCommand(triggerTime, this, stepTriggerVpu, StepFlags.BusTrigger);
+        newSimCommand = new VpuSimCommand(triggerTime, this, busTriggerVpu, StepFlags.BusTrigger);
 
         //do not set it as NextStepSimCommand, as has a bus trigger only
         pendingSimCommands.Add(triggerTime, newSimCommand);
