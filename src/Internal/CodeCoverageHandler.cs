@@ -145,7 +145,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
 		/// Returns true only when action finishes within timeout milliseconds; otherwise it throws,
 		/// and the handle is not disposed.
 		/// </summary>
-		private bool RunWithTimeout(Func<string, bool> action, string par, int timeout)
+		private bool RunWithTimeout(Func<string, bool> action, string filePath, int timeout)
 		{
 			// Set up callback (cleanup task) which signals completion
 			var waitHandle = new EventWaitHandle(false, EventResetMode.ManualReset);
@@ -155,7 +155,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
 			});
 
 			// Start long running task
-			var ar = action.BeginInvoke(par, callBack, null);
+			var ar = action.BeginInvoke(filePath, callBack, null);
 
 			// Wait for task to complete, then clean up
 			if (waitHandle.WaitOne(timeout))
@@ -164,7 +164,7 @@ namespace torneTec.Veos.Components.VpuManager.Internal
 			}
 
 			// Operation timed out withou the file created - throw exception
-			throw new Exception(String.Format("File not found {0} in the timeout specified.", par));
+			throw new Exception(String.Format("File not found {0} in the timeout specified.", filePath));
 		}
 
 		/// <summary>
